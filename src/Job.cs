@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Pty.Net;
+using Porta.Pty;
 using Serilog;
 
 namespace P_Engine
@@ -148,6 +148,7 @@ namespace P_Engine
                 _pty = await PtyProvider.SpawnAsync(opts, ct).ConfigureAwait(false);
                 // 捕获退出码（注册退出回调）
                 _pty.ProcessExited += _exitHandler;
+                if (_pty.WaitForExit(0)) localExitTcs.TrySetResult(_pty.ExitCode);
 
                 // Start reading output in a separate task
                 _readerTask = ReadPtyOutputAsync(_pty.ReaderStream, ct);

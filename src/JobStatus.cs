@@ -1,0 +1,11 @@
+namespace P_Engine
+{
+    public enum JobStatus
+    {
+        Created,
+        Running,
+        Completed,
+        Faulted,
+        Canceled
+    }
+}
