@@ -16,7 +16,7 @@ namespace P_Engine
     {
         private readonly object _stateLock = new();
         private readonly SynchronizationContext? _syncContext;
-        private readonly System.Diagnostics.Stopwatch _stopwatch = new();
+        private readonly Stopwatch _stopwatch = new();
         private readonly Timer _elapsedTimer;
 
         private Task? _runTask;
