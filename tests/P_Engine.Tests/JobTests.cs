@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using P_Engine;
 using Xunit;
 
 namespace P_Engine.Tests
